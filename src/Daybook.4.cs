@@ -344,12 +344,12 @@ internal sealed partial class Daybook : Window {
 	}
 	/// <summary>
 	/// Closing is cancelled, one last sync is awaited, then Close is called again; by then
-	/// signingIn has been cleared and, when that sync saved, syncDirty too, so the guard lets the
-	/// second close through. IsEnabled is set false so the window takes no input meanwhile.
+	/// IsEnabled is false, so the guard lets the second close through even when that sync failed
+	/// or sent nothing. IsEnabled false also keeps the window from taking input meanwhile.
 	/// </summary>
 	private async void FinishSync(object sender, System.ComponentModel.CancelEventArgs args) {
 		// Nothing to push and no sync running means the window may close at once.
-		if (!GoogleReady || (!syncDirty && signingIn == null)) return;
+		if (!IsEnabled || !GoogleReady || (!syncDirty && signingIn == null)) return;
 		// A running sync's token is reused so the final SyncAsync shares the same slot; otherwise
 		// the wait before closing is bounded at ten seconds.
 		var token = signingIn ?? new CancellationTokenSource(TimeSpan.FromSeconds(10));
@@ -378,7 +378,7 @@ internal sealed partial class Daybook : Window {
 		// it there; SyncLater and FinishSync rely on this to keep their own slot.
 		var holdsSlot = signingIn == token;
 		try {
-			var client = drive ?? new GoogleDrive(googleClient, store.FolderPath);
+			var client = drive ?? new GoogleDrive(googleClient, login.RefreshToken);
 			var result = await client.SyncAsync(syncStore, owner.Token).ConfigureAwait(true);
 			// The client is cached only after a sync succeeds, so a failure on the first attempt
 			// leaves drive null and the next attempt builds it again.
@@ -390,20 +390,38 @@ internal sealed partial class Daybook : Window {
 			return result.ActiveChanged || result.HistoryUploaded;
 		} catch (DriveTimeoutException) {drive = null; throw;} catch (DriveCancelledException) {throw;}
 		catch (TaskCanceledException ex) {throw new DriveTimeoutException(T("GoogleSyncTimedOut"), ex);}
+		catch (SyncException ex) when (ex.LoginExpired) {Disconnect(ex.Message); throw;}
 		catch (Exception ex) {syncError = T("GoogleSyncFailed", ex.Message); if (IsLoaded) RefreshGooglePage(); throw;}
 		finally {
 			if (holdsSlot) {signingIn = null;token.Dispose();}
 		}
 	}
+#if CONNECT_ASYNC // from another version: nothing calls it (see README)
 	internal async Task ConnectAsync() {
 		var client = googleClient;
 		var account = await client.ConnectAsync();
 		login = syncStore.LoadLogin(); drive = new GoogleDrive(client, store.FolderPath, account);
 		await SyncAsync(); store.NotifyExternalChanged(); RefreshGooglePage();
 	}
+#endif
 	internal void Disconnect(string reason) {
 		try {syncStore.DeleteLogin();} catch (Exception ex) {syncError = "連携を解除できませんでした。" + ex.Message; RefreshGooglePage(); return;}
 		login = null; drive = null; lastSync = DateTime.MinValue; syncError = reason; RefreshGooglePage();
 	}
 	private void RefreshGooglePage() { if (page == 3) Draw(); }
+	/// <summary>
+	/// Syncs in the shared slot while the page shows it; with rethrow false a failure stays in
+	/// syncError, which SyncAsync has set.
+	/// </summary>
+	private async Task RunSync(bool rethrow) {
+		syncing = SyncAsync(); RefreshGooglePage();
+		try {MarkSyncSaved(await syncing.ConfigureAwait(true));} catch (Exception) when (!rethrow) {}
+		finally {syncing = null; RefreshGooglePage();}
+	}
+	private void SaveGoogle() { syncStore.SaveLogin(login); }
+	private void MarkSyncSaved(bool changed) { MarkSyncSaved(); if (changed) Draw(); }
+	private void MarkSyncSaved() { syncDirty = false; }
+	private static string T(string key, params object[] args) {
+		return string.Format(key == "GoogleSyncTimedOut" ? "同期が時間内に終わりませんでした。接続を確認してください。" : "同期できませんでした。{0}", args);
+	}
 }

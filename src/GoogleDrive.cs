@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 // Google Drive のアプリ専用フォルダー（appDataFolder）に、PC ごとの同期ファイル daybook-sync-PC名.json を置いて出し入れする。
 // ログインは、既定のブラウザーから http://127.0.0.1:(空いているポート)/ へ戻す「ループバック + PKCE」で行う。
@@ -26,6 +27,9 @@ internal sealed class GoogleDrive
     /// of launching a process.
     /// </summary>
     internal static Action<string> OpenBrowser = (url => Process.Start(url));
+
+    // Drive 上のファイル名に使う、この PC の名前。
+    internal static string Device = Environment.MachineName;
 
     // Google への接続に TLS 1.2 を使えるようにする。
     static GoogleDrive()
@@ -63,6 +67,45 @@ internal sealed class GoogleDrive
             }
             catch (SerializationException) { return null; }
         }
+    }
+
+    // ブラウザーでのログインを UI のスレッドの外で待つ。
+    public static Task<GoogleLogin> SignInAsync(GoogleClient client, CancellationToken cancel)
+    {
+        return Task.Run(() => new GoogleDrive(client, null).SignIn(cancel));
+    }
+
+    // UI のスレッドの外で、同じデータフォルダーの予定と To Do を Drive 上の全 PC の記録と合わせる。
+    public Task<SyncResult> SyncAsync(SyncStore store, CancellationToken cancel)
+    {
+        return Task.Run(() =>
+        {
+            try { return Sync(store, cancel); }
+            catch (OperationCanceledException) { throw new DriveCancelledException(); }
+            catch (WebException error) when (error.Status == WebExceptionStatus.Timeout)
+            {
+                throw new DriveTimeoutException("Google との通信が時間内に終わりませんでした。", error);
+            }
+            catch (WebException error) { throw new SyncException(Explain(error), false); }
+        });
+    }
+
+    private SyncResult Sync(SyncStore store, CancellationToken cancel)
+    {
+        EntryStore entries = new EntryStore(store.EntriesPath);
+        SyncState state = store.HasState ? store.LoadState() : new SyncState();
+        List<Entry> local = entries.Load();
+        Dictionary<Guid, SyncRecord> records = SyncMerge.Detect(state.Records, local);
+        cancel.ThrowIfCancellationRequested();
+        SyncMerge.Newest(records, Download());
+        cancel.ThrowIfCancellationRequested();
+        bool activeChanged;
+        List<Entry> active = SyncMerge.Active(records, local, out activeChanged);
+        if (activeChanged) entries.Save(active);
+        state.Records = records.Values.ToList();
+        bool uploaded = Upload(Device, Json.Write(new SyncFile { Version = 1, Records = state.Records }));
+        store.SaveState(state);
+        return new SyncResult { ActiveChanged = activeChanged, HistoryUploaded = uploaded };
     }
 
     // URL に載せるので、'=' を外した URL セーフな Base64 で書く。
@@ -416,7 +459,7 @@ internal sealed class GoogleDrive
     }
 
     // この PC のファイルを送る。Drive 上の中身と同じなら送らない。
-    public void Upload(string device, byte[] data)
+    public bool Upload(string device, byte[] data)
     {
         string hash;
         using (MD5 md5 = MD5.Create())
@@ -424,12 +467,12 @@ internal sealed class GoogleDrive
         DriveFile existing = List().FirstOrDefault(file => file.Name == Name(device));
         if (existing != null)
         {
-            if (existing.Hash == hash) return;
+            if (existing.Hash == hash) return false;
             // An existing file is overwritten in place by id, keeping a single file per PC; a new
             // file is created only when none has this name.
             Call("PATCH", "/upload/drive/v3/files/" + Uri.EscapeDataString(existing.Id) + "?uploadType=media",
                 "application/json", data);
-            return;
+            return true;
         }
         // マルチパートの境界線は中身に現れない文字列にする。
         string boundary = "daybook" + Guid.NewGuid().ToString("N");
@@ -441,6 +484,7 @@ internal sealed class GoogleDrive
         body.AddRange(System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n"));
         Call("POST", "/upload/drive/v3/files?uploadType=multipart", "multipart/related; boundary=" + boundary,
             body.ToArray());
+        return true;
     }
 
     /// <summary>
