@@ -458,7 +458,7 @@ internal sealed class GoogleDrive
         return content;
     }
 
-    // この PC のファイルを送る。Drive 上の中身と同じなら送らない。
+    // この PC のファイルを送る。Drive 上の中身と同じなら送らない。送ったかを返す。
     public bool Upload(string device, byte[] data)
     {
         string hash;
