@@ -272,7 +272,10 @@ internal sealed partial class Daybook : Window
 
     private void RunWithTray(bool atStartup)
     {
-        var app = new Application();
+        // The strip is a window with no owner, so the app ends when this window closes rather
+        // than when the last window does. MainWindow is set here because the first window made
+        // after the app (the first-run guide) would otherwise become it.
+        var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose, MainWindow = this };
         // During logoff or shutdown the close is allowed through instead of being turned into
         // hide-to-tray.
         app.SessionEnding += (sender, args) => closeAllowed = true;

@@ -101,9 +101,11 @@ internal sealed class GoogleDrive
         cancel.ThrowIfCancellationRequested();
         bool activeChanged;
         List<Entry> active = SyncMerge.Active(records, local, out activeChanged);
-        if (activeChanged) entries.Save(active);
         state.Records = records.Values.ToList();
+        // Nothing is written here until the upload has gone through, so a failed sync leaves
+        // entries.json and the state as they were and the next sync merges from the same point.
         bool uploaded = Upload(Device, Json.Write(new SyncFile { Version = 1, Records = state.Records }));
+        if (activeChanged) entries.Save(active);
         store.SaveState(state);
         return new SyncResult { ActiveChanged = activeChanged, HistoryUploaded = uploaded };
     }

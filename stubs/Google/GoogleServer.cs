@@ -27,7 +27,7 @@ namespace GoogleStandIn
         public string Url { get; }
         public string AccountId = "account-1", Email = "user@example.com";
         // When set, the authorize page answers as if the user declined consent.
-        public bool RefuseConsent;
+        public bool RefuseConsent, FailUploads;
         public int PageSize = 100;
         public int Refreshes, Unauthorized;
 
@@ -102,6 +102,11 @@ namespace GoogleStandIn
                 Unauthorized++;
                 status = 401;
                 return JsonReply(new { error = new { code = 401 } });
+            }
+            if (FailUploads && path.StartsWith("/upload/"))
+            {
+                status = 503;
+                return JsonReply(new { error = new { code = 503 } });
             }
             if (request.HttpMethod == "GET" && path == "/drive/v3/about")
                 return JsonReply(new { user = new { permissionId = AccountId, emailAddress = Email } });

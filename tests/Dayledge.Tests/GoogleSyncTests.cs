@@ -135,6 +135,30 @@ public sealed class GoogleSyncTests : IDisposable
         Assert.Equal(new[] { "新しい変更" }, second.Titles());
     }
 
+    [Fact]
+    public void AFailedUploadWritesNothingAndTheNewerEditStillWins()
+    {
+        GoogleLogin login = SignIn();
+        Pc first = new Pc(root, "PC-A", client, login), second = new Pc(root, "PC-B", client, login);
+        first.Edit(list => { list.Add(new Entry { Id = Guid.NewGuid(), Title = "v0" }); return list; });
+        first.Run();
+        second.Run();
+        second.Edit(Retitle("v0", "B1"));
+        second.Run();
+        string[] paths = { Path.Combine(root, "PC-A", "entries.json"), Path.Combine(root, "PC-A", "sync-state.json") };
+        byte[][] before = paths.Select(File.ReadAllBytes).ToArray();
+        server.FailUploads = true;
+        Assert.Throws<SyncException>(() => first.Run());
+        Assert.Equal(before, paths.Select(File.ReadAllBytes).ToArray());
+        server.FailUploads = false;
+        second.Edit(Retitle("B1", "B2"));
+        second.Run();
+        first.Run();
+        second.Run();
+        Assert.Equal(new[] { "B2" }, first.Titles());
+        Assert.Equal(new[] { "B2" }, second.Titles());
+    }
+
     [Theory]
     [InlineData("{\"Version\":2,\"Records\":[]}")]
     [InlineData("{\"Version\":1,\"Records\":[{\"Id\":\"7d7c3f52-3f51-4b8e-9a51-0f3c2b1d4a10\",\"Changed\":\"\\/Date(0)\\/\",\"Deleted\":false}]}")]
