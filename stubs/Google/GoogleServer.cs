@@ -27,7 +27,9 @@ namespace GoogleStandIn
         public string Url { get; }
         public string AccountId = "account-1", Email = "user@example.com";
         // When set, the authorize page answers as if the user declined consent.
-        public bool RefuseConsent, FailUploads;
+        public bool RefuseConsent;
+        // When set, every upload call answers 503.
+        public bool FailUploads;
         public int PageSize = 100;
         public int Refreshes, Unauthorized;
 
