@@ -350,12 +350,12 @@ internal sealed partial class Daybook : Window {
 	private async void FinishSync(object sender, System.ComponentModel.CancelEventArgs args) {
 		// Nothing to push and no sync running means the window may close at once.
 		if (!IsEnabled || !GoogleReady || (!syncDirty && signingIn == null)) return;
-		// A running sync's token is reused so the final SyncAsync shares the same slot; otherwise
-		// the wait before closing is bounded at ten seconds.
-		var token = signingIn ?? new CancellationTokenSource(TimeSpan.FromSeconds(10));
-		if (signingIn == null) signingIn = token;
 		args.Cancel = true; syncSoon.Stop(); syncTimer.Stop();
 		Cursor = Cursors.Wait; syncError = null;
+		// A running sync keeps its slot and its own bound until it ends, so two syncs never share
+		// the store or a token; the final sync then takes the slot, bounded at ten seconds.
+		while (signingIn != null) await Task.Delay(100).ConfigureAwait(true);
+		var token = signingIn = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 		// Any failure is ignored because the window closes regardless.
 		try {if (await SyncAsync().ConfigureAwait(true)) MarkSyncSaved();} catch (Exception) {}
 		finally {

@@ -295,8 +295,8 @@ internal sealed partial class Daybook : Window {
     }
     ScrollViewer outer = scroll;
     Action fit = () => {
-      // The SizeChanged handler on the outer scroller is never removed, so it keeps firing for
-      // cards of pages already replaced.
+      // The last page's handler stays on the outer scroller until the next schedule page
+      // replaces it, so it can still fire for a card that is gone.
       if (!card.IsLoaded) return;            // the listener stays on, so resizing can't throw
       if (outer.ViewportHeight <= 0) return; // no height to fit to yet
       double top = card.TranslatePoint(new Point(0, 0), content).Y;
@@ -304,7 +304,9 @@ internal sealed partial class Daybook : Window {
       // no all-day items.
       frame.Height = Math.Max(300, outer.ViewportHeight - top - 26 - (allDay.Count == 0 ? 26 : 0));
     };
-    outer.SizeChanged += (sender, args) => fit();
+    if (scheduleFit != null) outer.SizeChanged -= scheduleFit;
+    scheduleFit = (sender, args) => fit();
+    outer.SizeChanged += scheduleFit;
     // Remember where the user left the timeline, so a refresh (a finished task below,
     // for instance) keeps that position.
     frame.ScrollChanged += (sender, args) => { if (frame.IsLoaded) scheduleOffset = frame.VerticalOffset; };

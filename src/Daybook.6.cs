@@ -413,7 +413,7 @@ sealed partial class Daybook : Window
         }
         // In mode 0 the summary belongs only to the minimized window, so it is closed once the
         // window is visible and not minimized.
-        if (mini != null && (settings.TaskbarMode == 2 || !IsVisible || WindowState != WindowState.Minimized)) mini.Close();
+        if (mini != null && (settings.TaskbarMode == 2 || IsVisible && WindowState != WindowState.Minimized)) mini.Close();
     }
 
     void DrawSettings()

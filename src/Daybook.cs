@@ -93,6 +93,7 @@ internal sealed partial class Daybook : Window
     private DateTime scheduleDay = DateTime.Today;
     private bool scheduleJump = true;
     private double scheduleOffset;
+    private SizeChangedEventHandler scheduleFit;
     private FrameworkElement nowLine;
     private DateTime nowLineDay;
     private DispatcherTimer nowTimer;
