@@ -66,7 +66,7 @@ internal sealed partial class Daybook : Window {
 			ClosePicker(popup, anchor);
 		};
 		var common = new UniformGrid { Columns = 4, Margin = new Thickness(0, 7, 0, 0) };
-		var quickOptions = new[] { 15, ShortEvent, 60, 90 };
+		var quickOptions = new[] { 15, 30, 60, 90 };
 		for (var i = 0; i < quickOptions.Length; i++) {
 			var length = quickOptions[i];
 			var choice = Button(DurationText(length), () => pick(length));

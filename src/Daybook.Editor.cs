@@ -64,7 +64,7 @@ sealed partial class Daybook : Window {
     TextBox notes = Field(p, "メモ（省略可）", existing == null ? "" : existing.Notes, 2000);
     notes.AcceptsReturn = true; notes.TextWrapping = TextWrapping.Wrap; notes.Height = 62;
     notes.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; notes.Resources.Add(typeof(ScrollBar), scrollbarStyle);
-    TextBlock error = Label("", 12, theme.Warning); error.TextWrapping = TextWrapping.Wrap; error.Margin = new Thickness(0, 4, 0, HoldWobble); error.Visibility = Visibility.Collapsed;
+    TextBlock error = Label("", 12, theme.Warning); error.TextWrapping = TextWrapping.Wrap; error.Margin = new Thickness(0, 4, 0, 10); error.Visibility = Visibility.Collapsed;
     p.Children.Add(error);
     // Any edit to the title hides the error shown after a failed save.
     title.TextChanged += (sender, args) => error.Visibility = Visibility.Collapsed;
@@ -234,7 +234,7 @@ sealed partial class Daybook : Window {
     allDay.Margin = new Thickness(7, 0, 0, 0); allDay.MinWidth = 64; DockPanel.SetDock(allDay, Dock.Right);
     field.Children.Add(allDay); field.Children.Add(anchor); panel.Children.Add(field); showValue();
     UniformGrid shortcuts = new UniformGrid { Columns = 4, Margin = new Thickness(0, 7, 0, 0) };
-    foreach (int minute in new[] { 0, 15, ShortEvent, 45 }) { int value = minute; Button button = Button(value.ToString("00", CultureInfo.InvariantCulture) + "分", delegate { minuteList.SelectedIndex = value; minuteList.ScrollIntoView(minuteList.SelectedItem); }, false, false, false);
+    foreach (int minute in new[] { 0, 15, 30, 45 }) { int value = minute; Button button = Button(value.ToString("00", CultureInfo.InvariantCulture) + "分", delegate { minuteList.SelectedIndex = value; minuteList.ScrollIntoView(minuteList.SelectedItem); }, false, false, false);
       button.Padding = new Thickness(2, 5, 2, 5); button.Margin = new Thickness(2, 0, 2, 0); shortcuts.Children.Add(button); }
     columns.Children.Add(shortcuts);
     DockPanel actions = new DockPanel { LastChildFill = false, Margin = new Thickness(3, 8, 3, 0) };

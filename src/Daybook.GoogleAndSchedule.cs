@@ -156,7 +156,7 @@ internal sealed partial class Daybook : Window {
   private void ShowSchedule(DateTime day) {
     scheduleDay = day.Date;
     scheduleJump = true;
-    Navigate(4);
+    Navigate(SchedulePage);
   }
 
   internal static List<Tuple<Entry, int, int, int, int>> Arrange(IEnumerable<Entry> events) {
@@ -334,7 +334,7 @@ internal sealed partial class Daybook : Window {
       nowTimer.Tick += (sender, args) => {
         // Does nothing unless the schedule page is shown and today has a line; DrawSchedule clears
         // nowLine first so a stale line is never moved.
-        if (page != 4 || nowLine == null) return;
+        if (page != SchedulePage || nowLine == null) return;
         // After midnight the line would belong to yesterday's timeline, so the page is redrawn for
         // the new date instead.
         if (nowLineDay != DateTime.Today) { Draw(); return; }
@@ -353,7 +353,7 @@ internal sealed partial class Daybook : Window {
   // Pixel top of the red line: five minutes above the minute it is on.
   private static double NowTop() {
     DateTime now = DateTime.Now;
-    // With HourHeight 60, 13:30 gives 810 − 5 = 805 px; the 5 px lift centres the marker on its
+    // With HourHeight 52, 13:30 gives 702 − 5 = 697 px; the 5 px lift centres the marker on its
     // minute.
     return (now.Hour * 60 + now.Minute) * HourHeight / 60 - 5;
   }
@@ -399,9 +399,9 @@ internal sealed partial class Daybook : Window {
       blocks.Add(new KeyValuePair<FrameworkElement, Block>(element, block));
     }
     if (day == DateTime.Today) {
-      Grid nowMarker = new Grid { Height = HoldWobble, IsHitTestVisible = false };
+      Grid nowMarker = new Grid { Height = 10, IsHitTestVisible = false };
       nowMarker.Children.Add(new Border { Height = 2, Background = theme.Warning, Margin = new Thickness(4, 0, 0, 0) });
-      nowMarker.Children.Add(new Ellipse { Width = HoldWobble, Height = HoldWobble, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
+      nowMarker.Children.Add(new Ellipse { Width = 10, Height = 10, Fill = theme.Warning, HorizontalAlignment = HorizontalAlignment.Left });
       Canvas.SetTop(nowMarker, NowTop());
       // Shifted 5 px left so the dot sits on the edge of the event column.
       Canvas.SetLeft(nowMarker, -5);

@@ -21,7 +21,7 @@ sealed partial class Daybook : Window
     {
         // Heights are 2 px shorter than the slot so neighbouring blocks leave a gap, and never
         // less than 20 px so short entries stay clickable. For example, 15 minutes with HourHeight
-        // 60 gives 13, which is raised to 20.
+        // 52 gives 11, which is raised to 20.
         double height = Math.Max(20, (end - start) * HourHeight / 60d - 2);
         string time = open ? Clock(start) : Clock(start) + "–" + Clock(end);
         string span = open ? "" : "（" + DurationText(end - start) + "）";
@@ -72,12 +72,12 @@ sealed partial class Daybook : Window
     /// </summary>
     internal static Tuple<int, int> DragTimes(int kind, int start, int end, double movedMinutes)
     {
-        int moved = (int)Math.Round(movedMinutes / 5) * 5;
+        int moved = (int)Math.Round(movedMinutes / SnapMinutes) * SnapMinutes;
         // The start may not go below minute 0 and always stays at least 5 minutes before the end,
         // so the block never shrinks to zero length.
-        if (kind == 2) return Tuple.Create(Math.Max(0, Math.Min(start + moved, end - 5)), end);
+        if (kind == 2) return Tuple.Create(Math.Max(0, Math.Min(start + moved, end - SnapMinutes)), end);
         // The end stays at least 5 minutes after the start and never goes past LastMinute.
-        if (kind == 3) return Tuple.Create(start, Math.Min(LastMinute, Math.Max(end + moved, start + 5)));
+        if (kind == 3) return Tuple.Create(start, Math.Min(LastMinute, Math.Max(end + moved, start + SnapMinutes)));
         int span = end - start;
         // A move keeps the length and clamps the start, so the end lands no later than LastMinute.
         // For example, a 60-minute block can start at LastMinute - 60 at the latest.
@@ -103,7 +103,7 @@ sealed partial class Daybook : Window
         int end = block.End;
         // The timer starts the move even if the pointer stays still. The stopwatch covers the case
         // where the mouse moves or is released before the tick runs.
-        var hold = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        var hold = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(HoldMilliseconds) };
         var held = new Stopwatch();
         Func<FrameworkElement> layer = () => VisualTreeHelper.GetParent(button) as FrameworkElement;
         Action beginMove = () =>
@@ -134,7 +134,7 @@ sealed partial class Daybook : Window
             Point p = args.GetPosition(button);
             // The 7 px edge bands must match the cursor test in PreviewMouseMove, so the cursor
             // shown is the drag you get.
-            kind = p.Y <= 7 ? DragKind.Top : p.Y >= button.ActualHeight - 7 ? DragKind.Bottom : DragKind.Waiting;
+            kind = p.Y <= EdgeGrip ? DragKind.Top : p.Y >= button.ActualHeight - EdgeGrip ? DragKind.Bottom : DragKind.Waiting;
             if (kind == DragKind.Waiting)
             {
                 hold.Start();
@@ -158,12 +158,12 @@ sealed partial class Daybook : Window
             Point p = args.GetPosition(button);
             if (kind == DragKind.None)
             {
-                button.Cursor = p.Y <= 7 || p.Y >= button.ActualHeight - 7 ? Cursors.SizeNS : null;
+                button.Cursor = p.Y <= EdgeGrip || p.Y >= button.ActualHeight - EdgeGrip ? Cursors.SizeNS : null;
                 return;
             }
             if (kind == DragKind.Waiting)
             {
-                if (held.ElapsedMilliseconds >= 400) beginMove();
+                if (held.ElapsedMilliseconds >= HoldMilliseconds) beginMove();
                 else
                 {
                     // Moving more than HoldWobble before the hold completes gives up the hold.
@@ -196,9 +196,9 @@ sealed partial class Daybook : Window
             hold.Stop();
             // The hold can complete on release before the timer has ticked. The pending move is
             // then applied from the release position.
-            if (kind == DragKind.Waiting && held.ElapsedMilliseconds >= 400 && layer() != null)
+            if (kind == DragKind.Waiting && held.ElapsedMilliseconds >= HoldMilliseconds && layer() != null)
             {
-                Tuple<int, int> dragged = DragTimes(4, block.Start, block.End, (args.GetPosition(layer()).Y - downY) * 60 / HourHeight);
+                Tuple<int, int> dragged = DragTimes((int)DragKind.Move, block.Start, block.End, (args.GetPosition(layer()).Y - downY) * 60 / HourHeight);
                 start = dragged.Item1;
                 end = dragged.Item2;
                 kind = DragKind.Move;
@@ -366,7 +366,7 @@ sealed partial class Daybook : Window
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(5),
             Padding = new Thickness(7, 1, 7, 2),
-            Margin = new Thickness(0, 0, HoldWobble, 0),
+            Margin = new Thickness(0, 0, 10, 0),
             MinWidth = 40,
             VerticalAlignment = VerticalAlignment.Center,
             Child = Label(caption, 12, theme.Accent, FontWeights.SemiBold)
@@ -407,13 +407,13 @@ sealed partial class Daybook : Window
     {
         // The taskbar summary is only managed once hiddenInTray has been set up.
         if (hiddenInTray == null) return;
-        if (settings.TaskbarMode == 1) {
+        if (settings.TaskbarMode == AppSettings.TaskbarAlways) {
             if (mini == null) ShowMini();
             return;
         }
         // In mode 0 the summary belongs only to the minimized window, so it is closed once the
         // window is visible and not minimized.
-        if (mini != null && (settings.TaskbarMode == 2 || IsVisible && WindowState != WindowState.Minimized)) mini.Close();
+        if (mini != null && (settings.TaskbarMode == AppSettings.TaskbarNever || IsVisible && WindowState != WindowState.Minimized)) mini.Close();
     }
 
     void DrawSettings()
@@ -544,7 +544,7 @@ sealed partial class Daybook : Window
         // An already visible summary is hidden only after the full-screen window has stayed in
         // front for 700 ms, so brief focus changes do not make it flicker. A summary that is
         // already hidden stays hidden at once.
-        bool hide = blocked && (!mini.IsVisible || DateTime.UtcNow - fullscreenSince >= TimeSpan.FromMilliseconds(700));
+        bool hide = blocked && (!mini.IsVisible || DateTime.UtcNow - fullscreenSince >= TimeSpan.FromMilliseconds(FullscreenDelay));
         if (hide)
         {
             if (mini.IsVisible)

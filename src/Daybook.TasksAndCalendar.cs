@@ -54,7 +54,7 @@ internal sealed partial class Daybook : Window {
         Header("カレンダー", "予定と To Do の期限を確認", "予定を追加", () => Edit(null, true, selectedDay, null, null));
         var card = new StackPanel { Margin = new Thickness(13) };
         content.Children.Add(Card(card, new Thickness(0, 0, 0, 19)));
-        var nav = new DockPanel { Margin = new Thickness(2, 0, 2, HoldWobble) };
+        var nav = new DockPanel { Margin = new Thickness(2, 0, 2, 10) };
         var nextButtons = new StackPanel { Orientation = Orientation.Horizontal };
         nextButtons.Children.Add(CalendarButton("今日", "今日へ移動", () => ShowDay(DateTime.Today)));
         // Disabled at the first representable month, because AddMonths(-1) would fall below

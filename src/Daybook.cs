@@ -373,7 +373,7 @@ internal sealed partial class Daybook : Window
                 refresh();
                 timer.Start();
                 stripTimer.Start();
-                if (settings.TaskbarMode == 1)
+                if (settings.TaskbarMode == AppSettings.TaskbarAlways)
                     Dispatcher.BeginInvoke(new Action(ApplyTaskbarMode));
 
                 tray.Visible = true;
@@ -541,7 +541,7 @@ internal sealed partial class Daybook : Window
     {
         if (mini == null)
             return;
-        if (settings.TaskbarMode == 1)
+        if (settings.TaskbarMode == AppSettings.TaskbarAlways)
         {
             if (miniPopup != null)
                 miniPopup.IsOpen = false;
@@ -561,7 +561,7 @@ internal sealed partial class Daybook : Window
             return;
         }
         // Outside taskbar mode 1, the main window is minimized so that the strip stands in for it.
-        if (settings.TaskbarMode != 1 && IsVisible && WindowState != WindowState.Minimized)
+        if (settings.TaskbarMode != AppSettings.TaskbarAlways && IsVisible && WindowState != WindowState.Minimized)
             WindowState = WindowState.Minimized;
         if (mini != null)
         {
