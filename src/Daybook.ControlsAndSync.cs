@@ -256,10 +256,10 @@ internal sealed partial class Daybook : Window {
 		var template = new ControlTemplate(typeof(Button)) { VisualTree = root };
 		var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
 		if (!primary) hover.Setters.Add(new Setter(Border.BackgroundProperty, theme.Hover, "Frame"));
-		hover.Setters.Add(new Setter(Border.BorderBrushProperty, primary ? (Brush)theme.Ink : theme.Accent, "Frame"));
+		hover.Setters.Add(new Setter(Border.BorderBrushProperty, primary ? theme.Ink : theme.Accent, "Frame"));
 		template.Triggers.Add(hover);
 		var focused = new Trigger { Property = UIElement.IsKeyboardFocusedProperty, Value = true };
-		focused.Setters.Add(new Setter(Border.BorderBrushProperty, primary ? (Brush)theme.Ink : theme.Accent, "Frame"));
+		focused.Setters.Add(new Setter(Border.BorderBrushProperty, primary ? theme.Ink : theme.Accent, "Frame"));
 		focused.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(2), "Frame"));
 		template.Triggers.Add(focused);
 		var disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
@@ -297,7 +297,7 @@ internal sealed partial class Daybook : Window {
 		Activated += (sender, args) => { if (DateTime.UtcNow - lastAttempt > TimeSpan.FromSeconds(30)) SyncLater(); };
 		Closing += FinishSync;
 		// Cancelling the token on close stops a sync still in flight.
-		Closed += (sender, args) => { syncTimer.Stop(); syncSoon.Stop(); if (signingIn != null) signingIn.Cancel(); };
+		Closed += (sender, args) => { syncTimer.Stop(); syncSoon.Stop(); if (syncSlot != null) syncSlot.Cancel(); };
 	}
 	/// <summary>
 	/// Marks unsynced work, refreshes the tracked records against the current entries, then
@@ -315,32 +315,32 @@ internal sealed partial class Daybook : Window {
 		syncSoon.Stop(); syncSoon.Start();
 	}
 	/// <summary>
-	/// Timer, debounce, load and activation all funnel here; the signingIn check means at most one
+	/// Timer, debounce, load and activation all funnel here; the syncSlot check means at most one
 	/// sync runs at a time and extra requests are simply dropped.
 	/// </summary>
 	private async void SyncLater() {
-		if (!GoogleReady || signingIn != null || entries == null) return;
+		if (!GoogleReady || syncSlot != null || entries == null) return;
 		// The two minute token bounds a background sync; SyncAsync reuses it instead of creating
 		// its own.
 		var token = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-		signingIn = token; syncError = null; lastAttempt = DateTime.UtcNow;
+		syncSlot = token; syncError = null; lastAttempt = DateTime.UtcNow;
 		try {
 			var changed = await SyncAsync().ConfigureAwait(true);
-			// The signingIn == token check skips UI updates when the slot was taken over or
+			// The syncSlot == token check skips UI updates when the slot was taken over or
 			// cleared while awaiting, for example when the window was closing.
-			if (IsLoaded && signingIn == token) {MarkSyncSaved(changed); if (page == 3) Draw();}
+			if (IsLoaded && syncSlot == token) {MarkSyncSaved(changed); if (page == 3) Draw();}
 		} catch (DriveTimeoutException) {
-			if (IsLoaded && signingIn == token) {
+			if (IsLoaded && syncSlot == token) {
 				syncError = T("GoogleSyncTimedOut");
 				if (page == 3) Draw();
 			}
 		} catch (DriveCancelledException) {
 		} catch (Exception ex) {
-			if (IsLoaded && signingIn == token) {
+			if (IsLoaded && syncSlot == token) {
 				syncError = T("GoogleSyncFailed", ex.Message);
 				if (page == 3) Draw();
 			}
-		} finally {if (signingIn == token) signingIn = null; token.Dispose();}
+		} finally {if (syncSlot == token) syncSlot = null; token.Dispose();}
 	}
 	/// <summary>
 	/// Closing is cancelled, one last sync is awaited, then Close is called again; by then
@@ -349,34 +349,34 @@ internal sealed partial class Daybook : Window {
 	/// </summary>
 	private async void FinishSync(object sender, System.ComponentModel.CancelEventArgs args) {
 		// Nothing to push and no sync running means the window may close at once.
-		if (!IsEnabled || !GoogleReady || (!syncDirty && signingIn == null)) return;
+		if (!IsEnabled || !GoogleReady || (!syncDirty && syncSlot == null)) return;
 		args.Cancel = true; syncSoon.Stop(); syncTimer.Stop();
 		Cursor = Cursors.Wait; syncError = null;
 		// A running sync keeps its slot and its own bound until it ends, so two syncs never share
 		// the store or a token; the final sync then takes the slot, bounded at ten seconds.
-		while (signingIn != null) await Task.Delay(100).ConfigureAwait(true);
-		var token = signingIn = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+		while (syncSlot != null) await Task.Delay(100).ConfigureAwait(true);
+		var token = syncSlot = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 		// Any failure is ignored because the window closes regardless.
 		try {if (await SyncAsync().ConfigureAwait(true)) MarkSyncSaved();} catch (Exception) {}
 		finally {
-			if (signingIn == token) signingIn = null;
+			if (syncSlot == token) syncSlot = null;
 			token.Dispose(); Cursor = null;
 			IsEnabled = false; Close();
 		}
 	}
 	private bool GoogleReady { get { return googleClient != null && login != null && loadError == null; } }
 	/// <summary>
-	/// Shares the single sync slot held in signingIn: when a caller already owns a token, that
+	/// Shares the single sync slot, syncSlot: when a caller already owns a token, that
 	/// token is reused and left for the caller to clear; when none exists, this call takes an
 	/// unbounded token and releases it in finally.
 	/// </summary>
 	internal async Task<bool> SyncAsync() {
-		var token = signingIn == null ? new CancellationTokenSource() : null;
-		var owner = signingIn ?? token;
-		if (token != null) signingIn = token;
-		// Captured before any await so the finally clause only clears signingIn when this call put
+		var token = syncSlot == null ? new CancellationTokenSource() : null;
+		var owner = syncSlot ?? token;
+		if (token != null) syncSlot = token;
+		// Captured before any await so the finally clause only clears syncSlot when this call put
 		// it there; SyncLater and FinishSync rely on this to keep their own slot.
-		var holdsSlot = signingIn == token;
+		var holdsSlot = syncSlot == token;
 		try {
 			var client = drive ?? new GoogleDrive(googleClient, login.RefreshToken);
 			var result = await client.SyncAsync(syncStore, owner.Token).ConfigureAwait(true);
@@ -393,7 +393,7 @@ internal sealed partial class Daybook : Window {
 		catch (SyncException ex) when (ex.LoginExpired) {Disconnect(ex.Message); throw;}
 		catch (Exception ex) {syncError = T("GoogleSyncFailed", ex.Message); if (IsLoaded) RefreshGooglePage(); throw;}
 		finally {
-			if (holdsSlot) {signingIn = null;token.Dispose();}
+			if (holdsSlot) {syncSlot = null;token.Dispose();}
 		}
 	}
 #if CONNECT_ASYNC // from another version: nothing calls it (see README)

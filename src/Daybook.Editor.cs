@@ -15,18 +15,18 @@ using Threading = System.Threading;
 
 sealed partial class Daybook : Window {
   StackPanel EditorContent(Window dialog, Entry existing, bool isEvent, DateTime? date, Action<Entry> accept, string start = null, string end = null) {
-    StackPanel p = new StackPanel { Margin = new Thickness(23) };
+    StackPanel panel = new StackPanel { Margin = new Thickness(23) };
     TextBlock heading = Label((isEvent ? "予定" : "To Do") + (existing == null ? "を追加" : "を編集"), 23, theme.Ink, FontWeights.SemiBold);
     heading.Margin = new Thickness(0, 0, 0, 15);
-    p.Children.Add(heading);
-    TextBox title = Field(p, "タイトル", existing == null ? "" : existing.Title, 120);
+    panel.Children.Add(heading);
+    TextBox title = Field(panel, "タイトル", existing == null ? "" : existing.Title, 120);
     // Events always get a date, today by default. A to-do may keep a null due date.
     DateTime? chosenDate = isEvent ? date ?? DateTime.Today : date;
     string chosenTime = existing != null ? existing.Time ?? "" : start ?? "";
     string chosenEnd = existing != null ? existing.EndTime ?? "" : end ?? "";
     Priority chosenPriority = existing == null ? Priority.Normal : existing.Priority;
     bool calendarOnly = existing != null && existing.NotInSchedule;
-    DatePickerField(p, chosenDate, !isEvent, value => chosenDate = value);
+    DatePickerField(panel, chosenDate, !isEvent, value => chosenDate = value);
     if (isEvent) {
       StackPanel endPanel = new StackPanel();
       int? chosenDuration = DurationOf(chosenTime, chosenEnd);
@@ -34,7 +34,7 @@ sealed partial class Daybook : Window {
       // relies on them, which works because that callback runs only on user action, after both are
       // set.
       Action<string> showEnd = null; Action<int?> showDuration = null;
-      TimePickerField(p, "開始時刻", "終日", chosenTime, value => {
+      TimePickerField(panel, "開始時刻", "終日", chosenTime, value => {
         chosenTime = value;
         endPanel.Visibility = value.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         if (value.Length == 0) return;
@@ -46,7 +46,7 @@ sealed partial class Daybook : Window {
         // duration always matches the end actually kept.
         chosenDuration = DurationOf(value, chosenEnd); showDuration(chosenDuration);
       }, () => DateTime.Today.AddHours(9));
-      p.Children.Add(endPanel);
+      panel.Children.Add(endPanel);
       showEnd = TimePickerField(endPanel, "終了時刻（省略可）", "なし", chosenEnd, value => {
         chosenEnd = value; chosenDuration = DurationOf(chosenTime, value); showDuration(chosenDuration);
       }, () => { int startMinutes; DateTime today = DateTime.Today; return today.AddMinutes(TryMinutes(chosenTime, out startMinutes) ? Math.Min(startMinutes + 60, LastMinute) : 600); });
@@ -56,20 +56,20 @@ sealed partial class Daybook : Window {
         showEnd(chosenEnd); chosenDuration = DurationOf(chosenTime, chosenEnd); showDuration(chosenDuration);
       });
       endPanel.Visibility = chosenTime.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-      ChoiceField(p, "スケジュール", new[] { "スケジュールにも入れる", "カレンダーだけ" }, calendarOnly ? 1 : 0,
+      ChoiceField(panel, "スケジュール", new[] { "スケジュールにも入れる", "カレンダーだけ" }, calendarOnly ? 1 : 0,
                   value => calendarOnly = value == 1);
     } else {
-      PriorityField(p, chosenPriority, value => chosenPriority = value);
+      PriorityField(panel, chosenPriority, value => chosenPriority = value);
     }
-    TextBox notes = Field(p, "メモ（省略可）", existing == null ? "" : existing.Notes, 2000);
+    TextBox notes = Field(panel, "メモ（省略可）", existing == null ? "" : existing.Notes, 2000);
     notes.AcceptsReturn = true; notes.TextWrapping = TextWrapping.Wrap; notes.Height = 62;
     notes.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; notes.Resources.Add(typeof(ScrollBar), scrollbarStyle);
     TextBlock error = Label("", 12, theme.Warning); error.TextWrapping = TextWrapping.Wrap; error.Margin = new Thickness(0, 4, 0, 10); error.Visibility = Visibility.Collapsed;
-    p.Children.Add(error);
+    panel.Children.Add(error);
     // Any edit to the title hides the error shown after a failed save.
     title.TextChanged += (sender, args) => error.Visibility = Visibility.Collapsed;
     DockPanel actions = new DockPanel { LastChildFill = false };
-    p.Children.Add(actions);
+    panel.Children.Add(actions);
     if (existing != null) actions.Children.Add(Button("削除", delegate {
       if (MessageBox.Show(dialog, "「" + existing.Title + "」を削除しますか？", "削除の確認", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) != MessageBoxResult.Yes) return;
       // DialogResult is set only when Save succeeds, so a failed save leaves the dialog open with
@@ -107,7 +107,7 @@ sealed partial class Daybook : Window {
     // The title is focused and selected once the window loads, so typing replaces the existing
     // title straight away.
     dialog.Loaded += delegate { title.Focus(); title.SelectAll(); };
-    return p;
+    return panel;
   }
   void ChoiceField(Panel panel, string caption, string[] options, int selected, Action<int> change) {
     AddFieldLabel(panel, caption);
@@ -188,20 +188,20 @@ sealed partial class Daybook : Window {
     if (choosingMonth) {
       for (int m = 1; m <= 12; m++) {
         DateTime month = new DateTime(visible.Year, m, 1);
-        Button month_button = Button(month.ToString("M月", Ja), delegate { browse(month, false); }, false, month == visible, false);
-        month_button.Margin = new Thickness(1); grid.Children.Add(month_button); if (month == visible) focused = month_button;
+        Button monthButton = Button(month.ToString("M月", Ja), delegate { browse(month, false); }, false, month == visible, false);
+        monthButton.Margin = new Thickness(1); grid.Children.Add(monthButton); if (month == visible) focused = monthButton;
       }
     } else {
       options.Children.Add(WeekdayHeaders()); DateTime today = DateTime.Today;
       foreach (DateTime? cell in CalendarDays(visible)) {
         if (cell == null) { grid.Children.Add(new Border()); continue; }
-        DateTime day = cell.Value; bool sameMonth = day.Month == visible.Month; int dateNumber = day.Day;
-        Button date_button = Button(Label(dateNumber.ToString(Ja), 13, WeekendInk(day.DayOfWeek, day == today ? theme.Accent : sameMonth ? theme.Ink : theme.Muted),
+        DateTime day = cell.Value; bool sameMonth = day.Month == visible.Month;
+        Button dateButton = Button(Label(day.Day.ToString(Ja), 13, WeekendInk(day.DayOfWeek, day == today ? theme.Accent : sameMonth ? theme.Ink : theme.Muted),
           day == today ? FontWeights.Bold : FontWeights.Normal), delegate { select(day); }, false, selected != null && selected.Value == day, false);
-        date_button.Margin = new Thickness(1); date_button.Padding = new Thickness(1, 4, 1, 4); AutomationProperties.SetName(date_button, day.ToString("yyyy年M月d日（ddd）", Ja)); grid.Children.Add(date_button);
+        dateButton.Margin = new Thickness(1); dateButton.Padding = new Thickness(1, 4, 1, 4); AutomationProperties.SetName(dateButton, day.ToString("yyyy年M月d日（ddd）", Ja)); grid.Children.Add(dateButton);
         // Focus goes to the selected day, or to today if nothing is selected. Failing both, it
         // goes to the first day of the visible month.
-        if ((selected ?? today) == day || focused == null && sameMonth) focused = date_button;
+        if ((selected ?? today) == day || focused == null && sameMonth) focused = dateButton;
       }
     }
     options.Children.Add(grid);

@@ -30,7 +30,7 @@ internal sealed partial class Daybook : Window {
     content.Children.Add(Card(panel, new Thickness(0, 0, 0, 19)));
     string title, body;
     if (googleClient == null) { title = "準備が必要です"; body = "この Dayledge には、Google 連携用の設定（google-client.json）が組み込まれていません。"; }
-    else if (signingIn != null) { title = "ブラウザーでログインしてください"; body = "開いた Google の画面でアカウントを選び、許可してください。"; }
+    else if (syncSlot != null) { title = "ブラウザーでログインしてください"; body = "開いた Google の画面でアカウントを選び、許可してください。"; }
     else if (login == null) { title = "連携していません"; body = "連携すると、別の PC でも同じ予定と To Do を使えます。"; }
     else {
       // DateTime.MinValue means no sync has finished yet.
@@ -43,13 +43,13 @@ internal sealed partial class Daybook : Window {
     if (syncError != null) AddGoogleText(panel, syncError, theme.Warning);
 
     StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 0) };
-    if (signingIn != null) {
-      actions.Children.Add(Button("キャンセル", () => { if (signingIn != null) signingIn.Cancel(); }, false, false, true));
+    if (syncSlot != null) {
+      actions.Children.Add(Button("キャンセル", () => { if (syncSlot != null) syncSlot.Cancel(); }, false, false, true));
     } else if (login == null) {
       Button sign = Button("Google アカウントと連携", async () => {
         // The source is kept in a local too, because the finally block clears the field before a
         // later click could still reach it.
-        CancellationTokenSource ct = signingIn = new CancellationTokenSource();
+        CancellationTokenSource ct = syncSlot = new CancellationTokenSource();
         // Redraw at once so the page shows the browser prompt and the cancel button while waiting.
         Draw();
         try {
@@ -64,7 +64,7 @@ internal sealed partial class Daybook : Window {
         } finally {
           // Cleared on every outcome, cancellation included, so the page never stays in the
           // signing-in state.
-          signingIn = null;
+          syncSlot = null;
           Draw();
         }
       }, true, false, false);

@@ -90,7 +90,7 @@ sealed partial class Daybook : Window
     /// at once. A press elsewhere waits for a 400 ms hold before it becomes a move. If the hold
     /// ends earlier without the pointer moving, it counts as a click and opens the editor.
     /// </summary>
-    void AttachEventDrag(Button button, Daybook.Block block)
+    void AttachEventDrag(Button button, Block block)
     {
         Entry entry = block.Entry;
         // Press-and-hold is turned off so touch and pen input does not open a right-click gesture
@@ -303,8 +303,8 @@ sealed partial class Daybook : Window
         int last = Math.Max(20, (blocks.Max(b => b.End) + 59) / 60);
         double span = (last - first) * 60d;
         var bar = new Canvas { Height = 18, Background = theme.Hover, Margin = new Thickness(0, 12, 0, 4), ClipToBounds = true };
-        var marks = new List<KeyValuePair<FrameworkElement, Daybook.Block>>();
-        foreach (Daybook.Block block in blocks)
+        var marks = new List<KeyValuePair<FrameworkElement, Block>>();
+        foreach (Block block in blocks)
         {
             var piece = new Border
             {
@@ -315,7 +315,7 @@ sealed partial class Daybook : Window
                 ToolTip = TimeRange(block.Entry) + " " + block.Entry.Title
             };
             bar.Children.Add(piece);
-            marks.Add(new KeyValuePair<FrameworkElement, Daybook.Block>(piece, block));
+            marks.Add(new KeyValuePair<FrameworkElement, Block>(piece, block));
         }
         Border line = null;
         // The now-line is drawn only while the current time falls within the bar's range.

@@ -18,8 +18,7 @@ internal sealed partial class Daybook : Window {
         var priorities = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 16) };
         var priorityLabel = Label("重要度", 12, theme.Muted, FontWeights.SemiBold); priorityLabel.Margin = new Thickness(0, 0, 8, 0); priorities.Children.Add(priorityLabel);
         foreach (Priority? priority in new Priority?[] { null, Priority.High, Priority.Normal, Priority.Low }) {
-            var capturedPriority = priority;
-            var b = Button(priority == null ? "すべて" : PriorityName(priority.Value), () => { priorityFilter = capturedPriority; Draw(); }, false, capturedPriority == priorityFilter);
+            var b = Button(priority == null ? "すべて" : PriorityName(priority.Value), () => { priorityFilter = priority; Draw(); }, false, priority == priorityFilter);
             b.Margin = new Thickness(0, 0, 6, 0); AutomationProperties.SetName(b, "重要度 " + b.Content); priorities.Children.Add(b);
         }
         content.Children.Add(priorities);

@@ -80,7 +80,7 @@ internal sealed partial class Daybook : Window
     private SyncStore syncStore;
     private GoogleLogin login;
     private GoogleDrive drive;
-    private CancellationTokenSource signingIn;
+    private CancellationTokenSource syncSlot;
     private Task<bool> syncing;
     private bool syncDirty;
     private bool closeAllowed;

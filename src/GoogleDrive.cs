@@ -60,8 +60,8 @@ internal sealed class GoogleDrive
             try
             {
                 GoogleClientFile json;
-                using (StreamReader r = new StreamReader(resource))
-                    json = Json.Read<GoogleClientFile>(Encoding.UTF8.GetBytes(r.ReadToEnd()));
+                using (StreamReader reader = new StreamReader(resource))
+                    json = Json.Read<GoogleClientFile>(Encoding.UTF8.GetBytes(reader.ReadToEnd()));
                 return json == null || json.Installed == null || string.IsNullOrEmpty(json.Installed.Id)
                     ? null : json.Installed;
             }
@@ -129,11 +129,11 @@ internal sealed class GoogleDrive
     {
         // Arguments come in name/value pairs, so the count must be even; a null value drops the
         // whole field, for example client_secret when none is set.
-        List<string> kv = new List<string>();
+        List<string> fields = new List<string>();
         for (int i = 0; i < pairs.Length; i += 2)
             if (pairs[i + 1] != null)
-                kv.Add(pairs[i] + "=" + Uri.EscapeDataString(pairs[i + 1]));
-        return Encoding.ASCII.GetBytes(string.Join("&", kv));
+                fields.Add(pairs[i] + "=" + Uri.EscapeDataString(pairs[i + 1]));
+        return Encoding.ASCII.GetBytes(string.Join("&", fields));
     }
 
     // ブラウザーでログインし、GoogleLogin を返す。キャンセルでも期限切れでも例外になる。
@@ -258,15 +258,15 @@ internal sealed class GoogleDrive
                     NetworkStream stream = client.GetStream();
                     StringBuilder builder = new StringBuilder();
                     byte[] head = new byte[4096];
-                    int i;
+                    int read;
                     // Reads until the blank line that ends the request headers, stopping at 32 KB
                     // so a sender that never finishes cannot grow the buffer without bound; only
                     // the first request line is used after this.
                     while (builder.Length < 32 * 1024 && builder.ToString().IndexOf("\r\n\r\n", StringComparison.Ordinal) < 0)
                     {
-                        i = stream.Read(head, 0, head.Length);
-                        if (i == 0) break;
-                        builder.Append(Encoding.ASCII.GetString(head, 0, i));
+                        read = stream.Read(head, 0, head.Length);
+                        if (read == 0) break;
+                        builder.Append(Encoding.ASCII.GetString(head, 0, read));
                     }
                     string line = builder.ToString().Split('\r')[0];
                     string[] first = line.Split(' ');
@@ -478,12 +478,12 @@ internal sealed class GoogleDrive
         }
         // マルチパートの境界線は中身に現れない文字列にする。
         string boundary = "daybook" + Guid.NewGuid().ToString("N");
-        List<byte> body = new List<byte>(System.Text.Encoding.UTF8.GetBytes(
+        List<byte> body = new List<byte>(Encoding.UTF8.GetBytes(
             "--" + boundary + "\r\nContent-Type: application/json; charset=UTF-8\r\n\r\n" +
             "{\"name\":\"" + Name(device) + "\",\"parents\":[\"appDataFolder\"]}\r\n" +
             "--" + boundary + "\r\nContent-Type: application/json\r\n\r\n"));
         body.AddRange(data);
-        body.AddRange(System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n"));
+        body.AddRange(Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n"));
         Call("POST", "/upload/drive/v3/files?uploadType=multipart", "multipart/related; boundary=" + boundary,
             body.ToArray());
         return true;
