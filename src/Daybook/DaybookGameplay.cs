@@ -15,6 +15,7 @@ using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace Daybook {
@@ -32,7 +33,7 @@ namespace Daybook {
         /// Returns null unless a GamepadManager exists and reports a gamepad in use, so keyboard
         /// play never gets a player to draw hints for.
         /// </summary>
-        internal static UnityEngine.InputSystem.PlayerInput ActivePlayer() {
+        internal static PlayerInput ActivePlayer() {
             GamepadManager gamepad = GamepadManager.Instance;
             return gamepad == null || !gamepad.IsGamepadInUse() ? null : gamepad.GetPlayerInput();
         }
@@ -44,15 +45,15 @@ namespace Daybook {
         /// sprite can still be null after a binding is found, and the caller then falls back to
         /// bindingName as text.
         /// </summary>
-        internal static Sprite Glyph(UnityEngine.InputSystem.PlayerInput player, string actionPath, out string bindingName) {
-            UnityEngine.InputSystem.InputAction action =
+        internal static Sprite Glyph(PlayerInput player, string actionPath, out string bindingName) {
+            InputAction action =
                 player.actions.FindAction(actionPath, false);
             bindingName = "";
             if (action == null || !action.enabled) return null;
 
             int index = -1;
-            foreach (UnityEngine.InputSystem.InputControl control in action.controls) {
-                if (control.device is UnityEngine.InputSystem.Gamepad) {
+            foreach (InputControl control in action.controls) {
+                if (control.device is Gamepad) {
                     index = action.GetBindingIndexForControl(control);
                     if (index >= 0) break;
                 }
@@ -60,7 +61,7 @@ namespace Daybook {
             if (index < 0) return null;
 
             bindingName = action.GetBindingDisplayString(index);
-            UnityEngine.InputSystem.InputBinding binding = action.bindings[index];
+            InputBinding binding = action.bindings[index];
             string path = binding.effectivePath;
             // Bindings with processors get a separate prompt key, so GetButtonPrompt can return a
             // different sprite for them than for the plain path.
@@ -72,8 +73,8 @@ namespace Daybook {
         /// Only the performed phase of a gamepad press counts, so started and canceled callbacks
         /// and keyboard presses always reach the game unchanged.
         /// </summary>
-        private static bool Captures(UnityEngine.InputSystem.InputAction.CallbackContext context) {
-            return context.performed && context.control?.device is UnityEngine.InputSystem.Gamepad &&
+        private static bool Captures(InputAction.CallbackContext context) {
+            return context.performed && context.control?.device is Gamepad &&
                 Plugin != null && Plugin.CanPageWithController();
         }
 
@@ -83,7 +84,7 @@ namespace Daybook {
         /// </summary>
         [HarmonyPatch(typeof(GameInputManager), "PauseToggle")]
         internal static class OlderAction {
-            private static bool Prefix(UnityEngine.InputSystem.InputAction.CallbackContext __0) {
+            private static bool Prefix(InputAction.CallbackContext __0) {
                 if (!Captures(__0)) return true;
                 Plugin.PageHistory(1);
                 return false;
@@ -95,7 +96,7 @@ namespace Daybook {
         /// </summary>
         [HarmonyPatch(typeof(GameInputManager), "TimeButton")]
         internal static class NewerAction {
-            private static bool Prefix(UnityEngine.InputSystem.InputAction.CallbackContext __0) {
+            private static bool Prefix(InputAction.CallbackContext __0) {
                 if (!Captures(__0)) return true;
                 Plugin.PageHistory(-1);
                 return false;
@@ -109,8 +110,8 @@ namespace Daybook {
         /// </summary>
         [HarmonyPatch(typeof(UIButtonPrompt), "OnActionPerformed")]
         internal static class HudAction {
-            private static bool Prefix(UnityEngine.InputSystem.InputAction.CallbackContext __0) {
-                UnityEngine.InputSystem.InputAction action = __0.action;
+            private static bool Prefix(InputAction.CallbackContext __0) {
+                InputAction action = __0.action;
                 if (action.actionMap?.name == "Game" &&
                     (action.name == "PauseToggle" || action.name == "ChangeGameSpeed") &&
                     Captures(__0)) return false;
@@ -242,11 +243,10 @@ namespace Daybook {
             selected = history; revision = ledger.Revision;
             foreach (RectTransform layer in new[] { strip, book }) {
                 foreach (Transform child in layer) {
-                    var component = (Component)child;
                     // Destroy is deferred to the end of the frame, so deactivating first keeps old
                     // rows from drawing under the new ones this frame.
-                    component.gameObject.SetActive(false);
-                    Destroy(component.gameObject);
+                    child.gameObject.SetActive(false);
+                    Destroy(child.gameObject);
                 }
             }
             rows.Clear();
@@ -292,9 +292,9 @@ namespace Daybook {
                 // Header entries split the strip evenly: with headerCount 4, index 1 spans 0.25 to
                 // 0.5.
                 if (index < headerCount) {
-                    float l = (float)index / headerCount, r = (index + 1f) / headerCount;
+                    float left = (float)index / headerCount, right = (index + 1f) / headerCount;
                     row.Compact = Label(strip, "Net " + entry.Type, 26, TextAnchor.MiddleCenter);
-                    Place(row.Compact.rectTransform, l, r, 0, 26);
+                    Place(row.Compact.rectTransform, left, right, 0, 26);
                 }
                 Image icon = GraphicChild<Image>(book, entry.Type + " icon");
                 icon.sprite = entry.Icon;
@@ -345,7 +345,7 @@ namespace Daybook {
         /// player must be non-null whenever either flag is true, because Glyph reads
         /// player.actions.
         /// </summary>
-        internal void UpdateControllerHints(UnityEngine.InputSystem.PlayerInput player, bool canGoOlder,
+        internal void UpdateControllerHints(PlayerInput player, bool canGoOlder,
             bool canGoNewer) {
             ShowHint(older, player, canGoOlder);
             ShowHint(newer, player, canGoNewer);
@@ -356,7 +356,7 @@ namespace Daybook {
         /// binding name was found. Without a sprite, the binding name goes before the verb; with
         /// one, the label is inset 29 to clear the 24-unit icon.
         /// </summary>
-        private static void ShowHint(ButtonHint hint, UnityEngine.InputSystem.PlayerInput player, bool available) {
+        private static void ShowHint(ButtonHint hint, PlayerInput player, bool available) {
             string bindingName = "";
             Sprite glyph = available ? ControllerLedger.Glyph(
                 player, hint.Action, out bindingName) : null;

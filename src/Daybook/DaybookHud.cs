@@ -45,7 +45,7 @@ sealed internal class DisplaySettings {
     /// A new filter is built on each read, so config edits apply the next time it is read; for
     /// example, only Materials and Currency on gives Groups 1|4 = 5.
     /// </summary>
-    internal LedgerFilter Filter=>new LedgerFilter((materials.Value?(ResourceGroups.Materials):(ResourceGroups.None))|(foodAndSupplies.Value?(ResourceGroups.FoodAndSupplies):(ResourceGroups.None))|(currency.Value?(ResourceGroups.Currency):(ResourceGroups.None))|(progression.Value?(ResourceGroups.Progression):(ResourceGroups.None)),activityOnly.Value);
+    internal LedgerFilter Filter=>new LedgerFilter((materials.Value?ResourceGroups.Materials:ResourceGroups.None)|(foodAndSupplies.Value?ResourceGroups.FoodAndSupplies:ResourceGroups.None)|(currency.Value?ResourceGroups.Currency:ResourceGroups.None)|(progression.Value?ResourceGroups.Progression:ResourceGroups.None),activityOnly.Value);
 }
 internal enum HudMode {
     Both,

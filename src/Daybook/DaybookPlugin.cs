@@ -218,7 +218,7 @@ namespace Daybook
             // saved days, the worker view open on the current city, and WorkerMenu held. An open
             // pause menu then blocks it.
             if (player != null && showOverlay.Value && CanBrowseHistory() && detailedCity != null && detailedCity == CityManager.Instance &&
-                player.actions.FindAction("Game/WorkerMenu", false)?.IsPressed() == true)
+                player.actions.FindAction(ControllerLedger.Details, false)?.IsPressed() == true)
                 return pause == null || (!pause.InMenu() && !pause.IsOpen());
             return false;
         }
@@ -311,7 +311,7 @@ namespace Daybook
             PlayerInput player = ControllerLedger.ActivePlayer();
             // When a PlayerInput exists, the detailed view also needs WorkerMenu held. Without
             // one, the worker view alone is enough and the keyboard pages history.
-            if (player != null) detailed &= player.actions.FindAction("Game/WorkerMenu", false)?.IsPressed() == true;
+            if (player != null) detailed &= player.actions.FindAction(ControllerLedger.Details, false)?.IsPressed() == true;
             bool controllerHistory = detailed && CanBrowseHistory();
             bool controllerDetail = controllerHistory && player != null;
             bool selected = false;

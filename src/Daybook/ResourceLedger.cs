@@ -7,6 +7,7 @@
  * day and reuses a saved record only when it is for that same day.
  */
 using SuperFantasyKingdom;
+using SuperFantasyKingdom.Buildings;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -15,7 +16,7 @@ namespace Daybook
 {
     internal sealed class ResourceLedger
     {
-        internal readonly global::SuperFantasyKingdom.ResourceManager Kingdom;
+        internal readonly ResourceManager Kingdom;
         internal readonly RaceManager Race;
 
         internal List<LedgerEntry> Entries { get; private set; } = new List<LedgerEntry>();
@@ -23,8 +24,8 @@ namespace Daybook
         /// Types reported through Changed that need a row even when no other source lists them;
         /// RefreshCatalog re-adds them every time, and nothing ever takes them out.
         /// </summary>
-        private readonly HashSet<global::SuperFantasyKingdom.ResourceType> notified =
-            new HashSet<global::SuperFantasyKingdom.ResourceType>();
+        private readonly HashSet<ResourceType> notified =
+            new HashSet<ResourceType>();
         /// <summary>
         /// Rows that dropped out of the catalog, keyed by the int value of their type, so a
         /// returning row can recover its balance and Snapshot can save them; RememberRemoved keeps
@@ -38,7 +39,7 @@ namespace Daybook
         /// </summary>
         internal int Revision { get; private set; }
 
-        internal ResourceLedger(global::SuperFantasyKingdom.ResourceManager kingdom, RaceManager race)
+        internal ResourceLedger(ResourceManager kingdom, RaceManager race)
         {
             Kingdom = kingdom;
             Race = race;
@@ -69,10 +70,10 @@ namespace Daybook
         internal bool RefreshCatalog()
         {
             List<LedgerEntry> next = new List<LedgerEntry>();
-            HashSet<global::SuperFantasyKingdom.ResourceType> seen =
-                new HashSet<global::SuperFantasyKingdom.ResourceType>();
+            HashSet<ResourceType> seen =
+                new HashSet<ResourceType>();
 
-            void Add(global::SuperFantasyKingdom.ResourceType type, ResourceData data, string group,
+            void Add(ResourceType type, ResourceData data, string group,
                 bool universal = false)
             {
                 // Data whose type is 0 counts as no data; only universal types are then still
@@ -95,7 +96,7 @@ namespace Daybook
 
             // Adds a type found in storage, starting stock or notifications, grouped by its data's
             // isFood flag; types without race data are skipped.
-            void AddRequired(global::SuperFantasyKingdom.ResourceType type)
+            void AddRequired(ResourceType type)
             {
                 if (seen.Contains(type)) return;
                 ResourceData data = Race.GetResourceData(type);
@@ -111,41 +112,41 @@ namespace Daybook
             // HeaderCount.
             int materialCount = next.Count;
 
-            List<global::SuperFantasyKingdom.ResourceType> foods = Kingdom.GetFoods();
+            List<ResourceType> foods = Kingdom.GetFoods();
             if (foods != null)
-                foreach (global::SuperFantasyKingdom.ResourceType t in foods)
+                foreach (ResourceType t in foods)
                     Add(t, Race.GetResourceData(t), "Food and supplies");
-            foreach (global::SuperFantasyKingdom.ResourceType t in new[]
+            foreach (ResourceType t in new[]
             {
-                global::SuperFantasyKingdom.ResourceType.Soup,
-                global::SuperFantasyKingdom.ResourceType.Ashcanned
+                ResourceType.Soup,
+                ResourceType.Ashcanned
             }) Add(t, Race.GetResourceData(t), "Food and supplies");
-            foreach (global::SuperFantasyKingdom.ResourceType t in new[]
+            foreach (ResourceType t in new[]
             {
-                global::SuperFantasyKingdom.ResourceType.Crowns,
-                global::SuperFantasyKingdom.ResourceType.Faith
+                ResourceType.Crowns,
+                ResourceType.Faith
             }) Add(t, Race.GetResourceData(t), "Currency", true);
-            foreach (global::SuperFantasyKingdom.ResourceType t in new[]
+            foreach (ResourceType t in new[]
             {
-                global::SuperFantasyKingdom.ResourceType.Souls,
-                global::SuperFantasyKingdom.ResourceType.Gears,
-                global::SuperFantasyKingdom.ResourceType.LevelTokens
+                ResourceType.Souls,
+                ResourceType.Gears,
+                ResourceType.LevelTokens
             }) Add(t, Race.GetResourceData(t), "Progression", true);
 
             // Any building storage slot with positive capacity makes the type at that index
             // required; the index is cast straight to the resource type.
-            List<global::SuperFantasyKingdom.Buildings.BuildingCity> buildings = CityManager.Instance?.GetBuildings();
+            List<BuildingCity> buildings = CityManager.Instance?.GetBuildings();
             if (buildings != null)
-                foreach (global::SuperFantasyKingdom.Buildings.BuildingCity building in buildings)
+                foreach (BuildingCity building in buildings)
                     if (building?.GetStorage()?.GetStorageSpaces() is int[] spaces)
                         for (int i = 0; i < spaces.Length; i++)
-                            if (spaces[i] > 0) AddRequired((global::SuperFantasyKingdom.ResourceType)i);
+                            if (spaces[i] > 0) AddRequired((ResourceType)i);
             // Only starting-stock keys outside the enum's named values are added here.
-            if (Kingdom.GetStartingResourcesDictionary() is Dictionary<global::SuperFantasyKingdom.ResourceType, int> starting)
-                foreach (global::SuperFantasyKingdom.ResourceType t in starting.Keys)
-                    if (!System.Enum.IsDefined(typeof(global::SuperFantasyKingdom.ResourceType), t))
+            if (Kingdom.GetStartingResourcesDictionary() is Dictionary<ResourceType, int> starting)
+                foreach (ResourceType t in starting.Keys)
+                    if (!System.Enum.IsDefined(typeof(ResourceType), t))
                         AddRequired(t);
-            foreach (global::SuperFantasyKingdom.ResourceType t in notified) AddRequired(t);
+            foreach (ResourceType t in notified) AddRequired(t);
 
             // A different count, a different order or any changed identity field counts as a
             // layout change; with none, Entries stays untouched.
@@ -187,16 +188,16 @@ namespace Daybook
         /// type is not a named enum value. Only that row is then read, and the result is true if
         /// either the reading or the layout changed.
         /// </summary>
-        internal bool Changed(global::SuperFantasyKingdom.ResourceType type)
+        internal bool Changed(ResourceType type)
         {
             ResourceData raced = Race.GetResourceData(type);
-            global::SuperFantasyKingdom.ResourceType stock = raced != null && raced.type != 0
+            ResourceType stock = raced != null && raced.type != 0
                 ? raced.type : type;
             LedgerEntry existing = Entries.Find(entry => entry.Type == stock);
             bool changed = false;
             if (raced != null && raced.type != 0 && (existing != null
                     ? existing.Asset != raced.name
-                    : !System.Enum.IsDefined(typeof(global::SuperFantasyKingdom.ResourceType), stock)))
+                    : !System.Enum.IsDefined(typeof(ResourceType), stock)))
             {
                 notified.Add(type);
                 changed = RefreshCatalog();
@@ -234,8 +235,8 @@ namespace Daybook
             List<KeyValuePair<int, Balance>> saved = record.AllRows().ToList();
             foreach (KeyValuePair<int, Balance> pair in saved)
             {
-                global::SuperFantasyKingdom.ResourceType type =
-                    (global::SuperFantasyKingdom.ResourceType)pair.Key;
+                ResourceType type =
+                    (ResourceType)pair.Key;
                 // Live rows are looked up by type and asset, then by asset through the same
                 // FindSaved pairing. They only lend Data and fallback group and label; the balance
                 // always comes from the record.
@@ -251,10 +252,10 @@ namespace Daybook
             return rows;
         }
 
-        private int? Amount(global::SuperFantasyKingdom.ResourceType type)
+        private int? Amount(ResourceType type)
         {
             // Faith reads as null rather than zero while no FaithManager instance exists.
-            if (type == global::SuperFantasyKingdom.ResourceType.Faith && FaithManager.Instance == null)
+            if (type == ResourceType.Faith && FaithManager.Instance == null)
                 return null;
             return Kingdom.GetResourceAvailableAmount(type, true);
         }
@@ -263,7 +264,7 @@ namespace Daybook
         /// With no type given, every row is observed; |= does not short-circuit, so all rows update
         /// even after one reports a change.
         /// </summary>
-        internal bool Read(global::SuperFantasyKingdom.ResourceType? changed = null)
+        internal bool Read(ResourceType? changed = null)
         {
             bool material = false;
             foreach (LedgerEntry entry in Entries)
