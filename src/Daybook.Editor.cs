@@ -2,16 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.Serialization.Json;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using Forms = System.Windows.Forms;
-using Threading = System.Threading;
 
 sealed partial class Daybook : Window {
   StackPanel EditorContent(Window dialog, Entry existing, bool isEvent, DateTime? date, Action<Entry> accept, string start = null, string end = null) {

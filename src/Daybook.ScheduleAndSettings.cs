@@ -10,10 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Runtime.InteropServices;
-using System.Threading;
-using System.Windows.Shapes;
 
 sealed partial class Daybook : Window
 {

@@ -1,5 +1,3 @@
-using System.Runtime.Serialization.Json;
-
 internal enum Priority
 {
     /// <summary>

@@ -9,7 +9,6 @@
  * the view, Refresh repaints cell text, and UpdateControllerHints shows the Older and Newer hints.
  * Before each canvas render, PlaceTooltip hides the panel while an overlay covers it.
  */
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using SuperFantasyKingdom;

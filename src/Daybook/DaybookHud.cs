@@ -5,15 +5,8 @@
  * toggles and the activity option into a LedgerFilter, which tests each row by its group name and
  * by recorded activity.
  */
-using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using System;
-using System.Runtime.Serialization.Json;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
-using UnityEngine.UI;
 namespace Daybook {
 sealed internal class DisplaySettings {
     private readonly ConfigEntry<bool> showOverlay;

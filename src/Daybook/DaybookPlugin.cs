@@ -14,11 +14,8 @@ using SuperFantasyKingdom;
 using SuperFantasyKingdom.UI;
 using System;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Localization.Tables;
-using UnityEngine.UI;
 
 namespace Daybook
 {

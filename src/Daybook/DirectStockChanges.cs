@@ -8,9 +8,6 @@ using HarmonyLib;
 using SuperFantasyKingdom;
 using System;
 using System.Reflection;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Localization.Tables;
 
 namespace Daybook
 {

@@ -6,13 +6,10 @@
  * parse or validate. LedgerTooltipLayout moves the game's tooltip off the ledger panel, and
  * LedgerEntry pairs a resource type with its icon, label and running Balance.
  */
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.UI;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,9 +19,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Localization.Tables;
-using UnityEngine.UI;
 
 namespace Daybook
 {

@@ -10,7 +10,6 @@ using SuperFantasyKingdom;
 using SuperFantasyKingdom.Buildings;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine;
 
 namespace Daybook
 {

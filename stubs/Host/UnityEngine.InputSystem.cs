@@ -143,5 +143,3 @@ namespace UnityEngine.InputSystem
         public InputActionAsset actions { get; set; }
     }
 }
-
-namespace UnityEngine.InputSystem.UI { internal static class Namespace { } }

@@ -502,6 +502,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.EventSystems { internal static class Namespace { } }
-namespace UnityEngine.Localization.Tables { internal static class Namespace { } }
