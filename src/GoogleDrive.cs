@@ -242,11 +242,11 @@ internal sealed class GoogleDrive
     {
         // The browser flow gets five minutes in total; the wait polls Pending every 100 ms so
         // cancellation and the deadline are checked even when no connection ever comes.
-        DateTime wait = DateTime.UtcNow.AddMinutes(5);
+        DateTime deadline = DateTime.UtcNow.AddMinutes(5);
         while (true)
         {
             cancel.ThrowIfCancellationRequested();
-            if (DateTime.UtcNow > wait) throw new SyncException("時間内にログインが完了しませんでした。", false);
+            if (DateTime.UtcNow > deadline) throw new SyncException("時間内にログインが完了しませんでした。", false);
             if (!listener.Pending()) { Thread.Sleep(100); continue; }
             using (TcpClient client = listener.AcceptTcpClient())
             {
